@@ -31,7 +31,7 @@ public partial class App : System.Windows.Application
 
             // Determine which window to open first based on license state
             ILicenseClient licenseClient = _serviceProvider.GetRequiredService<ILicenseClient>();
-            HaritaLead.Core.Models.LicenseState currentState = await licenseClient.GetCurrentStateAsync();
+            HaritaLead.Core.Models.LicenseStateInfo currentState = await licenseClient.GetCurrentStateAsync();
 
             if (currentState.IsLicensed)
             {

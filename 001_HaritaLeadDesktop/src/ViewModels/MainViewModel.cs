@@ -96,7 +96,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (license.IsLicensed)
         {
             LicensePlanBadge = $"{license.PlanCode ?? "PRO"} · Aktif";
-            LicenseSubText = license.IsOfflineLease
+            LicenseSubText = license.IsOfflineVerification
                 ? "Çevrimdışı Lease (Ed25519)"
                 : "DijitalKasa Ed25519 Doğrulandı";
         }

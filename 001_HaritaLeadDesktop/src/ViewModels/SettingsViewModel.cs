@@ -172,7 +172,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             IsBusy = true;
             StatusBanner = "Chromium bağlantısı doğrulanıyor...";
             IsStatusError = false;
-            var result = await _browserManager.VerifyOrRepairAsync(repair: false);
+            var result = await _browserManager.VerifyOrRepairAsync(forceReinstall: false);
             if (result.IsSuccess && result.Value is not null)
             {
                 RefreshBrowserStatusUi(result.Value);
@@ -203,7 +203,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             IsBusy = true;
             StatusBanner = "Chromium yeniden indiriliyor / onarılıyor...";
             IsStatusError = false;
-            var result = await _browserManager.VerifyOrRepairAsync(repair: true);
+            var result = await _browserManager.VerifyOrRepairAsync(forceReinstall: true);
             if (result.IsSuccess && result.Value is not null)
             {
                 RefreshBrowserStatusUi(result.Value);
@@ -289,7 +289,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         try
         {
             IsBusy = true;
-            var state = await _licenseClient.VerifyAsync(force: false);
+            var state = await _licenseClient.VerifyAsync(allowOfflineLeaseFallback: true);
             await RefreshLicenseStatusUiAsync();
             IsStatusError = !state.IsLicensed;
             StatusBanner = state.Message;

@@ -2,7 +2,7 @@ using System.CodeDom.Compiler;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace HaritaLead.Core.Common;
+namespace HaritaLead.Core.Domain;
 
 public static partial class LicenseKeyNormalizer
 {

@@ -70,10 +70,10 @@ public sealed class ClosedXmlExcelExporter : IExcelExporter
 
             var result = new ExportResult(
                 OutputFilePath: options.OutputFilePath,
-                TotalRows: rows.Count,
-                HotLeadCount: rows.Count(r => !r.HasWebsite),
-                MobileCount: rows.Count(r => r.IsMobile),
-                EnrichedCount: rows.Count(r =>
+                ExportedRowCount: rows.Count,
+                NoWebsiteRowCount: rows.Count(r => !r.HasWebsite),
+                MobileRowCount: rows.Count(r => r.IsMobile),
+                EnrichedRowCount: rows.Count(r =>
                     !string.IsNullOrWhiteSpace(r.Email) || !string.IsNullOrWhiteSpace(r.InstagramUrl)),
                 FileSizeBytes: fileSize);
 
@@ -281,7 +281,7 @@ public sealed class ClosedXmlExcelExporter : IExcelExporter
                 {
                     PhoneType.Mobile => "Cep / WA",
                     PhoneType.Landline => "Sabit",
-                    PhoneType.Corporate => "Kurumsal",
+                    PhoneType.Special => "Kurumsal",
                     _ => "-"
                 };
                 break;

@@ -97,9 +97,9 @@ public sealed class CsvExporter : ICsvExporter
             "phone_normalized" => item.PhoneNormalized ?? item.PhoneRaw ?? string.Empty,
             "phone_type" => item.PhoneType switch
             {
-                PhoneType.MobileWhatsApp => "Cep / WA",
+                PhoneType.Mobile => "Cep / WA",
                 PhoneType.Landline => "Sabit",
-                PhoneType.Corporate => "Kurumsal",
+                PhoneType.Special => "Kurumsal",
                 _ => string.Empty
             },
             "whatsapp_number" => item.WhatsAppNumber ?? string.Empty,

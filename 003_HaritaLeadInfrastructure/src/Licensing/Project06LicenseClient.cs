@@ -76,7 +76,7 @@ public sealed class Project06LicenseClient : ILicenseClient
         }
         if (DateTime.UtcNow < cached.LastSeenUtc.AddMinutes(-5.0))
         {
-            return BuildFailureState(LicenseValidationStatus.ClockRollback, "Sistem saati geri alınmış görünüyor. Lütfen saat ayarını düzeltip internet üzerinden doğrulayın.", hwid, cached.LicenseKey);
+            return BuildFailureState(LicenseValidationStatus.ClockTampered, "Sistem saati geri alınmış görünüyor. Lütfen saat ayarını düzeltip internet üzerinden doğrulayın.", hwid, cached.LicenseKey);
         }
         string serverBaseUrl = (await _settingsStore.LoadAsync(ct)).LicenseServerUrl.Trim().TrimEnd('/');
         return await ExecuteServerCheckAsync("verify", serverBaseUrl, cached.LicenseKey, hwid, allowOfflineLeaseFallback, cached, ct);
@@ -133,12 +133,12 @@ public sealed class Project06LicenseClient : ILicenseClient
             }
             if (string.IsNullOrWhiteSpace(body.PayloadBase64) || string.IsNullOrWhiteSpace(body.SignatureBase64))
             {
-                return BuildFailureState(LicenseValidationStatus.InvalidSignature, "Sunucu yanıtı Ed25519 imzası içermiyor.", hwid, normalizedKey);
+                return BuildFailureState(LicenseValidationStatus.SignatureInvalid, "Sunucu yanıtı Ed25519 imzası içermiyor.", hwid, normalizedKey);
             }
             Result<LicensePayload> verification = _signatureVerifier.VerifySignedResponse(body.PayloadBase64, body.SignatureBase64, _options.AppCode, expectedHwidHash, nonce, nowUtc, null);
             if (!verification.IsSuccess || verification.Value == null)
             {
-                return BuildFailureState(LicenseValidationStatus.InvalidSignature, verification.Error ?? "Lisans imzası doğrulanamadı.", hwid, normalizedKey);
+                return BuildFailureState(LicenseValidationStatus.SignatureInvalid, verification.Error ?? "Lisans imzası doğrulanamadı.", hwid, normalizedKey);
             }
             CachedLease value = new CachedLease(normalizedKey, _options.AppCode, hwid.RawHwid, body.PayloadBase64, body.SignatureBase64, verification.Value, nowUtc, nowUtc);
             await _leaseStore.SaveAsync(value, ct);
@@ -160,7 +160,7 @@ public sealed class Project06LicenseClient : ILicenseClient
         {
             if (nowUtc < cached.LastSeenUtc.AddMinutes(-5.0))
             {
-                return BuildFailureState(LicenseValidationStatus.ClockRollback, "Saat uyuşmazlığı tespit edildi. İnternet üzerinden yeniden doğrulama gerekiyor.", hwid, cached.LicenseKey);
+                return BuildFailureState(LicenseValidationStatus.ClockTampered, "Saat uyuşmazlığı tespit edildi. İnternet üzerinden yeniden doğrulama gerekiyor.", hwid, cached.LicenseKey);
             }
             Result<LicensePayload> cachedVerify = _signatureVerifier.VerifySignedResponse(cached.PayloadBase64, cached.SignatureBase64, _options.AppCode, expectedHwidHash, null, nowUtc, null);
             if (cachedVerify.IsSuccess && cachedVerify.Value != null)
@@ -168,7 +168,7 @@ public sealed class Project06LicenseClient : ILicenseClient
                 return BuildSuccessState(cached.LicenseKey, cachedVerify.Value, isOffline: true, cached.VerifiedOnlineAtUtc, hwid);
             }
         }
-        return BuildFailureState(LicenseValidationStatus.OfflineLeaseExpired, networkErrorMessage, hwid, cached?.LicenseKey);
+        return BuildFailureState(LicenseValidationStatus.NetworkError, networkErrorMessage, hwid, cached?.LicenseKey);
     }
 
     private static LicenseValidationStatus MapResultCode(string? resultCode)
@@ -197,7 +197,7 @@ public sealed class Project06LicenseClient : ILicenseClient
 
     private static LicenseStateInfo BuildSuccessState(string licenseKey, LicensePayload payload, bool isOffline, DateTime lastVerifiedUtc, HwidSnapshot hwid)
     {
-        return new LicenseStateInfo(IsLicensed: true, isOffline ? LicenseValidationStatus.OfflineLeaseValid : LicenseValidationStatus.Valid, isOffline ? "Çevrimdışı imzalı Ed25519 lease aktif." : "Lisans QuaveTec ile doğrulandı.", LicenseKeyNormalizer.Mask(licenseKey), payload.PlanCode, payload.MaxDevices, payload.ActiveDevices, payload.ExpiresAtUtc, payload.LeaseUntilUtc, lastVerifiedUtc, isOffline, hwid.DisplayCode, hwid.MachineName);
+        return new LicenseStateInfo(IsLicensed: true, isOffline ? LicenseValidationStatus.ValidOfflineLease : LicenseValidationStatus.Valid, isOffline ? "Çevrimdışı imzalı Ed25519 lease aktif." : "Lisans QuaveTec ile doğrulandı.", LicenseKeyNormalizer.Mask(licenseKey), payload.PlanCode, payload.MaxDevices, payload.ActiveDevices, payload.ExpiresAtUtc, payload.LeaseUntilUtc, lastVerifiedUtc, isOffline, hwid.DisplayCode, hwid.MachineName);
     }
 
     private static LicenseStateInfo BuildFailureState(LicenseValidationStatus status, string message, HwidSnapshot hwid, string? licenseKey)

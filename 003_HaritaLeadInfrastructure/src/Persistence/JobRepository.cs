@@ -114,7 +114,7 @@ public sealed class JobRepository : IJobRepository
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
 
         var stuckInProgress = await db.ScrapeSubQueries
-            .Where(q => q.JobId == jobId && q.Status == SubQueryStatus.InProgress)
+            .Where(q => q.JobId == jobId && q.Status == SubQueryStatus.Running)
             .ToListAsync(ct);
 
         if (stuckInProgress.Count > 0)
@@ -142,7 +142,7 @@ public sealed class JobRepository : IJobRepository
         if (entity is null)
             return;
 
-        entity.Status = SubQueryStatus.InProgress;
+        entity.Status = SubQueryStatus.Running;
         entity.StartedAtUtc = DateTime.UtcNow;
         entity.ErrorMessage = null;
         await db.SaveChangesAsync(ct);
@@ -460,12 +460,12 @@ public sealed class JobRepository : IJobRepository
         query = options.FilterPreset switch
         {
             ExportFilterPreset.NoWebsiteOnly => query.Where(b => !b.HasWebsite),
-            ExportFilterPreset.MobilePhonesOnly => query.Where(b => b.IsMobile),
-            ExportFilterPreset.LowRatingOnly => query.Where(b =>
+            ExportFilterPreset.MobileOnly => query.Where(b => b.IsMobile),
+            ExportFilterPreset.LowRatingOrReviews => query.Where(b =>
                 (b.Rating != null && b.Rating < 4.0m) ||
                 (b.ReviewCount != null && b.ReviewCount < 15)
             ),
-            ExportFilterPreset.EmailOrInstagramOnly => query.Where(b => b.Email != null || b.InstagramUrl != null),
+            ExportFilterPreset.EnrichedOnly => query.Where(b => b.Email != null || b.InstagramUrl != null),
             _ => query
         };
 
@@ -551,11 +551,11 @@ public sealed class JobRepository : IJobRepository
         return criteria.QuickFilter switch
         {
             ExportFilterPreset.NoWebsiteOnly => query.Where(b => !b.HasWebsite),
-            ExportFilterPreset.MobilePhonesOnly => query.Where(b => b.IsMobile),
-            ExportFilterPreset.LowRatingOnly => query.Where(b =>
+            ExportFilterPreset.MobileOnly => query.Where(b => b.IsMobile),
+            ExportFilterPreset.LowRatingOrReviews => query.Where(b =>
                 (b.Rating != null && b.Rating < criteria.MaxRatingThreshold) ||
                 (b.ReviewCount != null && b.ReviewCount < criteria.MaxReviewThreshold)),
-            ExportFilterPreset.EmailOrInstagramOnly => query.Where(b => b.Email != null || b.InstagramUrl != null),
+            ExportFilterPreset.EnrichedOnly => query.Where(b => b.Email != null || b.InstagramUrl != null),
             _ => query
         };
     }

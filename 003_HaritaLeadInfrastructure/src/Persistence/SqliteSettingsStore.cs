@@ -55,9 +55,9 @@ public sealed class SqliteSettingsStore : ISettingsStore
             // saved once.
             return new AppSettingsModel(
                 LicenseServerUrl: _options.DefaultLicenseServerUrl,
-                SpeedProfile: ScrapeSpeedProfile.Balanced,
+                DefaultSpeedProfile: ScrapeSpeedProfile.Balanced,
                 MaxEnrichmentConcurrency: 4,
-                DebugBrowserVisible: false,
+                ShowBrowserWindow: false,
                 DefaultExportFolder: defaultExport,
                 Proxy: new ProxyConfig(false, ProxyProtocol.Http, string.Empty, 8080, null, null));
         }

@@ -61,12 +61,12 @@ public sealed class JobExecutionOrchestrator : IJobExecutionOrchestrator
         if (queries.Count == 0)
             return Result<Guid>.Failure("Seçili kriterlere uygun çalıştırılacak alt sorgu oluşturulamadı.");
 
-        var license = await _licenseClient.VerifyAsync(allowGraceOnNetworkFailure: true, ct);
+        var license = await _licenseClient.VerifyAsync(allowOfflineLeaseFallback: true, ct);
         if (!license.IsLicensed)
             return Result<Guid>.Failure("Lisans doğrulaması başarısız: " + license.Message);
 
         var browserStatus = await _browserManager.EnsureInstalledAsync(new Progress<string>(msg =>
-            EmitProgress(Guid.Empty, ScrapeJobStatus.Idle, msg, 0, queries.Count, 0, 0, 0, 0, msg))
+            EmitProgress(Guid.Empty, ScrapeJobStatus.Pending, msg, 0, queries.Count, 0, 0, 0, 0, msg))
         , ct);
 
         if (!browserStatus.IsSuccess)
@@ -90,7 +90,7 @@ public sealed class JobExecutionOrchestrator : IJobExecutionOrchestrator
         if (existing == null)
             return Result.Failure("Tarama işi bulunamadı.");
 
-        var license = await _licenseClient.VerifyAsync(allowGraceOnNetworkFailure: true, ct);
+        var license = await _licenseClient.VerifyAsync(allowOfflineLeaseFallback: true, ct);
         if (!license.IsLicensed)
             return Result.Failure("Lisans doğrulaması başarısız: " + license.Message);
 
@@ -110,7 +110,7 @@ public sealed class JobExecutionOrchestrator : IJobExecutionOrchestrator
                 return Result.Failure("Şu anda çalışan başka bir iş var.");
         }
 
-        var license = await _licenseClient.VerifyAsync(allowGraceOnNetworkFailure: true, ct);
+        var license = await _licenseClient.VerifyAsync(allowOfflineLeaseFallback: true, ct);
         if (!license.IsLicensed)
             return Result.Failure("Lisans doğrulaması başarısız: " + license.Message);
 
@@ -204,7 +204,7 @@ public sealed class JobExecutionOrchestrator : IJobExecutionOrchestrator
                         }
                     }, ct);
 
-                    await _jobRepository.MarkSubQueryCompletedAsync(subQuery.Id, SubQueryStatus.Completed, foundInQuery);
+                    await _jobRepository.MarkSubQueryCompletedAsync(subQuery.Id, SubQueryStatus.Completed, foundInQuery, null);
                 }
                 catch (MapsRateLimitDetectedException rateEx)
                 {

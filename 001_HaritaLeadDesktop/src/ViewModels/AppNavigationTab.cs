@@ -1,0 +1,9 @@
+namespace HaritaLead.Desktop.ViewModels;
+
+public enum AppNavigationTab
+{
+    Scanner,
+    History,
+    Export,
+    Settings
+}

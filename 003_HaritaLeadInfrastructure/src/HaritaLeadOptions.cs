@@ -1,0 +1,21 @@
+namespace HaritaLead.Infrastructure;
+
+/// <summary>
+/// Altyapı servislerinin uygulama tarafından (appsettings.json) verilen ayarları.
+/// </summary>
+public sealed class HaritaLeadOptions
+{
+    public string AppCode { get; set; } = "HARITALEAD";
+
+    public string AppVersion { get; set; } = "1.0.0";
+
+    public string DefaultLicenseServerUrl { get; set; } = "https://license.example";
+
+    /// <summary>
+    /// Lisans imzasını doğrulayan Ed25519 açık anahtarı; yapılandırılmadıkça boştur.
+    /// </summary>
+    public string EmbeddedPublicKeyBase64 { get; set; } = string.Empty;
+
+    public string DatabasePath { get; set; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "HaritaLead", "haritalead.db");
+}
