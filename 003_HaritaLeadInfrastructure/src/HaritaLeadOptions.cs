@@ -16,6 +16,11 @@ public sealed class HaritaLeadOptions
     /// </summary>
     public string EmbeddedPublicKeyBase64 { get; set; } = string.Empty;
 
+    /// <summary>
+    /// Tarayıcının arama ve işletme sayfalarını açtığı harita sitesinin adresi.
+    /// </summary>
+    public string MapsBaseUrl { get; set; } = "https://www.google.com";
+
     public string DatabasePath { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "HaritaLead", "haritalead.db");
 }

@@ -30,6 +30,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ILicenseClient, Project06LicenseClient>();
 
         services.AddSingleton<IPlaywrightBrowserManager, PlaywrightBrowserManager>();
+        services.AddSingleton<IMapsScraperEngine, PlaywrightMapsScraperEngine>();
         // Yönlendirmeleri istemci değil zenginleştirici izler; her adım OutboundUrlGuard'dan geçer.
         services.AddHttpClient(WebsiteContactEnricher.HttpClientName, client => client.Timeout = TimeSpan.FromSeconds(15))
             .ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler
