@@ -23,4 +23,27 @@ public static class TestBrowser
         var result = await manager.EnsureInstalledAsync();
         Assert.True(result.IsSuccess, result.Error);
     }
+
+    /// <summary>An empty temporary browsers folder in use until disposed; then the earlier settings come back.</summary>
+    public static async Task<TemporaryBrowsersFolder> UseEmptyFolderAsync()
+    {
+        var folder = new TemporaryBrowsersFolder();
+        await UseBrowsersFolderAsync(folder.Path);
+        return folder;
+    }
+
+    public sealed class TemporaryBrowsersFolder : IDisposable
+    {
+        private static readonly string[] Names = ["PLAYWRIGHT_DOWNLOAD_HOST", "PLAYWRIGHT_BROWSERS_PATH"];
+        private readonly string?[] _saved = Names.Select(Environment.GetEnvironmentVariable).ToArray();
+
+        public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "haritalead-tests", "browsers-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            for (var i = 0; i < Names.Length; i++)
+                Environment.SetEnvironmentVariable(Names[i], _saved[i]);
+            try { Directory.Delete(Path, recursive: true); } catch (IOException) { }
+        }
+    }
 }
