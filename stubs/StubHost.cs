@@ -11,6 +11,7 @@ public static class StubHost
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.MapLicenseServer();
+        app.MapBrowserDownloadHost();
         return app;
     }
 }
