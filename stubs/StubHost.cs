@@ -10,6 +10,7 @@ public static class StubHost
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
+        app.UseBusinessSites();
         return app;
     }
 }

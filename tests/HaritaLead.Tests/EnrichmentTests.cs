@@ -1,0 +1,114 @@
+using System.Reflection;
+using HaritaLead.Core.Enums;
+using HaritaLead.Core.Interfaces;
+using HaritaLead.Core.Models;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Xunit;
+
+namespace HaritaLead.Tests;
+
+public class EnrichmentTests
+{
+    private const string Gulus = "http://203.0.113.10/", Hukuk = "http://203.0.113.14/", Bos = "http://203.0.113.13/";
+    private const string Json = "http://203.0.113.51/", Error500 = "http://203.0.113.52/";
+
+    [Theory]
+    // E-mail on the home page, Instagram only on /iletisim.
+    [InlineData(Gulus, true, "info@gulusdis.com.tr", "https://www.instagram.com/gulusdis", null)]
+    // A 302 to that site is followed once the guard accepts the target.
+    [InlineData("http://203.0.113.50/", true, "info@gulusdis.com.tr", "https://www.instagram.com/gulusdis", null)]
+    // The hosts are IP addresses, so no e-mail is on the site's own domain: mailto links come first, info@ among them.
+    [InlineData("http://203.0.113.11/", true, "info@modamobilya.com.tr", "https://www.instagram.com/modamobilya", null)]
+    [InlineData("http://203.0.113.12/", true, "randevu@kadikoyvet.com", "https://www.instagram.com/kadikoyvet", null)]
+    [InlineData("http://203.0.113.53/", false, null, null, "Özel veya yerel IP aralığına istek engellendi.")]
+    [InlineData(Json, false, null, null, "Desteklenmeyen içerik türü: application/json")]
+    [InlineData(Error500, false, null, null, "HTTP 500")]
+    public async Task EnrichWebsiteAsync_reads_home_and_contact_pages_through_the_guard(
+        string url, bool succeeded, string? email, string? instagram, string? error)
+    {
+        await using var services = await CreateServicesAsync();
+
+        var result = await services.Get<IWebsiteEnricher>().EnrichWebsiteAsync(url);
+
+        Assert.Equal((succeeded, email, instagram, error), (result.Succeeded, result.Email, result.InstagramUrl, result.ErrorMessage));
+    }
+
+    [Fact]
+    public async Task EnrichJobBusinessesAsync_saves_results_and_failures_rescores_and_counts()
+    {
+        await using var services = await CreateServicesAsync();
+        var repository = services.Get<IJobRepository>();
+        var (jobId, before) = await CreateJobAsync(repository, Gulus, Hukuk, Bos, Json, Error500, null);
+        var progress = new Reports();
+
+        var count = await services.Get<IWebsiteEnricher>().EnrichJobBusinessesAsync(jobId, 2, progress);
+
+        Assert.Equal(5, count);
+        Assert.Equal(["Web sitesi zenginleştirme: 5 / 5"], progress);
+        var saved = await BusinessesAsync(repository, jobId);
+        Assert.Equal(
+            [
+                (Gulus, true, "info@gulusdis.com.tr", "https://www.instagram.com/gulusdis", null, before + 10),
+                (Hukuk, true, "iletisim@besiktashukuk.av.tr", null, null, before + 10),
+                (Bos, true, null, null, null, before),
+                (Json, true, null, null, "Desteklenmeyen içerik türü: application/json", before),
+                (Error500, true, null, null, "HTTP 500", before),
+                (null, false, null, null, null, before + 40)
+            ],
+            saved.Select(b => (b.Website, b.IsEnriched, b.Email, b.InstagramUrl, b.EnrichmentError, b.LeadScore)));
+        Assert.Equal("https://www.linkedin.com/company/besiktas-hukuk", saved[1].LinkedInUrl);
+        Assert.Equal(2, (await repository.GetJobAsync(jobId))!.EnrichedCount);
+    }
+
+    [Fact]
+    public async Task Enrich_only_is_behind_the_licence_and_its_run_completes_the_job()
+    {
+        await using var services = await CreateServicesAsync();
+        var repository = services.Get<IJobRepository>();
+        var (jobId, _) = await CreateJobAsync(repository, "http://203.0.113.50/", "http://203.0.113.29/");
+        var orchestrator = services.Get<IJobExecutionOrchestrator>();
+
+        Assert.StartsWith("Lisans doğrulaması başarısız", (await orchestrator.RunEnrichmentOnlyAsync(jobId)).Error);
+        var run = orchestrator.GetType().GetMethod("ExecuteEnrichmentWorkflowAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await (Task)run.Invoke(orchestrator, [jobId, CancellationToken.None])!;
+
+        var job = await repository.GetJobAsync(jobId);
+        Assert.Equal((ScrapeJobStatus.Completed, null, 2), (job!.Status, job.LastError, job.EnrichedCount));
+        Assert.Equal(["info@gulusdis.com.tr", "kayit@esenyurtdil.com"], (await BusinessesAsync(repository, jobId)).Select(b => b.Email));
+    }
+
+    private static async Task<TestServices> CreateServicesAsync()
+    {
+        var stub = await StubServer.GetBaseUrlAsync();
+        return await TestServices.CreateAsync(overrides: services =>
+        {
+            TestWebsites.RouteBusinessSitesToStub(services, stub);
+            // Until the map scraper engine is registered (issue 8) the orchestrator gets none; enrichment never calls it.
+            services.TryAddSingleton<IMapsScraperEngine>(_ => null!);
+        });
+    }
+
+    /// <summary>A job with one business per website (null: none), all alike otherwise; returns their first lead score.</summary>
+    private static async Task<(Guid JobId, int Score)> CreateJobAsync(IJobRepository repository, params string?[] websites)
+    {
+        var request = new SearchRequest("Diş Kliniği", [new LocationSelection("İstanbul", ["Kadıköy"])], "", ScrapeSpeedProfile.Fast, true, true);
+        var job = await repository.CreateJobAsync(request, [new GridQueryItem(1, "Diş Kliniği", "İstanbul", "Kadıköy", "Diş Kliniği Kadıköy İstanbul")]);
+        var score = 0;
+        for (var i = 0; i < websites.Length; i++)
+        {
+            var place = new RawMapPlaceItem($"place{i}", $"Firma {i}", "Diş Kliniği", "Moda Cd. No:1", $"0216 330 00 0{i}",
+                websites[i], 4.6m, 80, "OPERATIONAL", $"https://maps.test/place/{i}", null, null);
+            var (_, business) = await repository.UpsertBusinessAsync(job.Id, null, "İstanbul", "Kadıköy", place);
+            if (i == 0) score = business!.LeadScore;
+        }
+        return (job.Id, score);
+    }
+
+    private static async Task<List<ExtractedBusiness>> BusinessesAsync(IJobRepository repository, Guid jobId) =>
+        (await repository.QueryBusinessesAsync(new LeadFilterCriteria(jobId))).Items.OrderBy(b => b.Name).ToList();
+
+    private sealed class Reports : List<string>, IProgress<string>
+    {
+        public void Report(string value) { lock (this) Add(value); }
+    }
+}
