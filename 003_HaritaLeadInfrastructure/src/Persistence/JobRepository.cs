@@ -13,7 +13,7 @@ public sealed class JobRepository : IJobRepository
 {
     private readonly IDbContextFactory<LocalSqliteDbContext> _dbFactory;
     private readonly HaritaLeadOptions _options;
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public JobRepository(IDbContextFactory<LocalSqliteDbContext> dbFactory, HaritaLeadOptions options)
     {

@@ -13,14 +13,20 @@ public sealed class SqlitePragmaInterceptor : DbConnectionInterceptor
     public override void ConnectionOpened(DbConnection connection, ConnectionEndEventData eventData)
     {
         ApplyPragmas(connection);
+        RegisterTurkishLower(connection);
         base.ConnectionOpened(connection, eventData);
     }
 
     public override async Task ConnectionOpenedAsync(DbConnection connection, ConnectionEndEventData eventData, CancellationToken cancellationToken = default)
     {
         await ApplyPragmasAsync(connection, cancellationToken);
+        RegisterTurkishLower(connection);
         await base.ConnectionOpenedAsync(connection, eventData, cancellationToken);
     }
+
+    // SQLite'ın yerleşik lower() yalnızca ASCII harfleri küçültür; aramalar terimi tr-TR ile küçülttüğü için sütun da aynı kuralla küçültülür.
+    private static void RegisterTurkishLower(DbConnection connection) =>
+        ((SqliteConnection)connection).CreateFunction("lower", (string? s) => s?.ToLower(HaritaLead.Core.Common.TurkeyTimeHelper.TrCulture), isDeterministic: true);
 
     private static void ApplyPragmas(DbConnection connection)
     {

@@ -42,13 +42,13 @@ public sealed class SqliteSettingsStore : ISettingsStore
         AppSettingsModel? model = null;
         if (!string.IsNullOrWhiteSpace(json))
         {
-            // A payload that fails to parse is treated the same as a missing one, so corrupt JSON
-            // falls back to defaults instead of throwing.
+            // A payload that fails to parse, or has no proxy section, is treated the same as a missing
+            // one, so corrupt JSON falls back to defaults instead of throwing.
             try { model = JsonSerializer.Deserialize<AppSettingsModel>(json, JsonOptions); }
             catch { model = null; }
         }
         var defaultExport = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "HaritaLead");
-        if (model is null)
+        if (model?.Proxy is null)
         {
             // These defaults are returned when no valid JSON row exists. The password row is not
             // read on this path, so a stored password stays unused until the settings have been
