@@ -156,6 +156,10 @@ public partial class App : System.Windows.Application
             {
                 options.AppVersion = haritaSection["AppVersion"]!;
             }
+            if (!string.IsNullOrWhiteSpace(haritaSection["MapsBaseUrl"]))
+            {
+                options.MapsBaseUrl = haritaSection["MapsBaseUrl"]!;
+            }
         });
 
         // Register Core validators

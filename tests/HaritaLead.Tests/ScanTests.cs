@@ -48,7 +48,7 @@ public class ScanTests
     }
 
     [Fact]
-    public async Task Scan_completes_storing_each_business_once_with_normalised_phones_and_scores()
+    public async Task Scan_completes_storing_each_business_once_with_normalised_phones_scores_and_website_contacts()
     {
         await using var services = await StartAsync(await StubServer.GetBaseUrlAsync());
         var jobId = await CreateJobAsync(services, "Diş Kliniği, Ortodonti Kliniği");
@@ -67,6 +67,9 @@ public class ScanTests
         var hot = Assert.Single(stored, b => b.Name == "Dr. Ayşe Yılmaz Diş Kliniği");
         Assert.Equal((90, LeadTier.Hot), (hot.LeadScore, hot.LeadTier));
         Assert.All(stored, b => Assert.True(b.LeadScore > 0));
+        var enriched = Assert.Single(stored, b => b.Website == "http://203.0.113.10/");
+        Assert.Equal((true, "info@gulusdis.com.tr"), (enriched.IsEnriched, enriched.Email));
+        Assert.Contains(events, e => e.Status == ScrapeJobStatus.Enriching);
         Assert.Contains(events, e => e.Status == ScrapeJobStatus.Running && e.ActiveQueryText == "Kadıköy İstanbul Ortodonti Kliniği");
         Assert.Equal((ScrapeJobStatus.Completed, 2, 10), (events[^1].Status, events[^1].CompletedQueries, events[^1].TotalFound));
     }
@@ -119,16 +122,18 @@ public class ScanTests
 
     private static async Task<TestServices> StartAsync(string mapsBaseUrl)
     {
-        var services = await TestServices.CreateAsync(o => o.MapsBaseUrl = mapsBaseUrl);
+        var websites = await StubServer.GetBaseUrlAsync();
+        var services = await TestServices.CreateAsync(o => o.MapsBaseUrl = mapsBaseUrl,
+            s => TestWebsites.RouteBusinessSitesToStub(s, websites));
         await TestBrowser.EnsureSharedInstallAsync(services.Get<IPlaywrightBrowserManager>());
         return services;
     }
 
-    /// <summary>A job of the given keywords in İstanbul/Kadıköy, as the scanner creates it before running it.</summary>
+    /// <summary>A job of the given keywords in İstanbul/Kadıköy with website enrichment, as the scanner creates it before running it.</summary>
     private static async Task<Guid> CreateJobAsync(TestServices services, string keywords)
     {
         var request = new SearchRequest(keywords, [new LocationSelection("İstanbul", ["Kadıköy"])], string.Empty,
-            ScrapeSpeedProfile.Fast, HighlightNoWebsite: true, EnrichWebsites: false);
+            ScrapeSpeedProfile.Fast, HighlightNoWebsite: true, EnrichWebsites: true);
         var queries = GridQueryGenerator.Generate(request, services.Get<TurkeyLocationCatalog>());
         return (await services.Get<IJobRepository>().CreateJobAsync(request, queries)).Id;
     }

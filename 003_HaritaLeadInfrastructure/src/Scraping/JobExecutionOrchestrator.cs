@@ -300,11 +300,11 @@ public sealed class JobExecutionOrchestrator : IJobExecutionOrchestrator
             enrichingStats.TotalQueries, enrichingStats.TotalFound, enrichingStats.NoWebsiteCount, enrichingStats.MobileCount, enrichingStats.EnrichedCount,
             "Web sitesi zenginleştirme aşaması başladı...");
 
-        var progress = new Progress<string>(async statusText =>
+        var progress = new InlineProgress(statusText =>
         {
             try
             {
-                var counts = await _jobRepository.RefreshAndGetJobStatsAsync(jobId);
+                var counts = _jobRepository.RefreshAndGetJobStatsAsync(jobId).GetAwaiter().GetResult();
                 EmitProgress(jobId, ScrapeJobStatus.Enriching, statusText, counts.CompletedQueries, counts.TotalQueries,
                     counts.TotalFound, counts.NoWebsiteCount, counts.MobileCount, counts.EnrichedCount, statusText);
             }
@@ -320,6 +320,12 @@ public sealed class JobExecutionOrchestrator : IJobExecutionOrchestrator
     {
         ProgressChanged?.Invoke(this, new ScrapeProgressEvent(
             jobId, status, activeQuery, completedQueries, totalQueries, totalFound, noWebsiteCount, mobileCount, enrichedCount, message, requiresUserIntervention));
+    }
+
+    /// <summary>Reports on the reporting thread, so no enrichment event arrives after the job's final event.</summary>
+    private sealed class InlineProgress(Action<string> report) : IProgress<string>
+    {
+        public void Report(string value) => report(value);
     }
 
     private void CleanupRunState()
