@@ -2,7 +2,6 @@ using System.Reflection;
 using HaritaLead.Core.Enums;
 using HaritaLead.Core.Interfaces;
 using HaritaLead.Core.Models;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Xunit;
 
 namespace HaritaLead.Tests;
@@ -80,12 +79,7 @@ public class EnrichmentTests
     private static async Task<TestServices> CreateServicesAsync()
     {
         var stub = await StubServer.GetBaseUrlAsync();
-        return await TestServices.CreateAsync(overrides: services =>
-        {
-            TestWebsites.RouteBusinessSitesToStub(services, stub);
-            // Until the map scraper engine is registered (issue 8) the orchestrator gets none; enrichment never calls it.
-            services.TryAddSingleton<IMapsScraperEngine>(_ => null!);
-        });
+        return await TestServices.CreateAsync(overrides: services => TestWebsites.RouteBusinessSitesToStub(services, stub));
     }
 
     /// <summary>A job with one business per website (null: none), all alike otherwise; returns their first lead score.</summary>
