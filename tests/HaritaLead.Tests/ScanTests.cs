@@ -31,13 +31,13 @@ public class ScanTests
         var closed = Assert.Single(places, p => p.Name == "Acıbadem Diş Merkezi");
         Assert.Equal(("Diş Kliniği", "Acıbadem, Acıbadem Cd. No:96, 34718 Kadıköy/İstanbul", "0216 326 10 20", null),
             (closed.Category, closed.Address, closed.PhoneRaw, closed.Website));
-        Assert.Equal((3.9m, 22, "Geçici olarak kapalı"), (closed.Rating, closed.ReviewCount, closed.BusinessStatus));
+        Assert.Equal((3.9m, 22, "CLOSED_TEMPORARILY"), (closed.Rating, closed.ReviewCount, closed.BusinessStatus));
         Assert.Equal((41.0013, 29.0486), (closed.Latitude, closed.Longitude));
         Assert.StartsWith(baseUrl + "/maps/place/", closed.MapsUrl);
         Assert.Equal(BusinessDedupKeyBuilder.ExtractPlaceIdFromMapsUrl(closed.MapsUrl), closed.PlaceId);
         Assert.Matches("^0x[0-9a-f]+:0x[0-9a-f]+$", closed.PlaceId);
         var withSite = Assert.Single(places, p => p.Name == "Bahariye Dent");
-        Assert.Equal(("http://203.0.113.11/", "444 1 234", 4.5m, 87, "Faaliyette"),
+        Assert.Equal(("http://203.0.113.11/", "444 1 234", 4.5m, 87, "OPERATIONAL"),
             (withSite.Website, withSite.PhoneRaw, withSite.Rating, withSite.ReviewCount, withSite.BusinessStatus));
 
         // A single match lands on its place page; a query with no match gives 0.

@@ -27,7 +27,6 @@ public sealed partial class PlaywrightMapsScraperEngine : IMapsScraperEngine
     private const string FeedSelector = "div[role='feed']";
     private const string PlaceLinkSelector = "div[role='feed'] a[href*='/maps/place/']";
     private const string EndOfListText = "Listenin sonuna ulaştınız";
-    private const string OpenStatus = "Faaliyette";
     /// <summary>Bu kadar kaydırmada liste büyümezse sonuna gelindiği kabul edilir.</summary>
     private const int MaxStagnantScrolls = 3;
 
@@ -174,7 +173,10 @@ public sealed partial class PlaywrightMapsScraperEngine : IMapsScraperEngine
         var reviewDigits = new string((reviewsText ?? string.Empty).Where(char.IsDigit).ToArray());
         int? reviewCount = int.TryParse(reviewDigits, out var rc) ? rc : null;
 
-        var status = await TextAsync(page.GetByText(ClosedStatusRegex()).First) ?? OpenStatus;
+        // Durum, ExtractedBusiness.BusinessStatus'ta belgelenen kodlarla saklanır.
+        var closedText = await TextAsync(page.GetByText(ClosedStatusRegex()).First);
+        var status = closedText is null ? "OPERATIONAL"
+            : closedText.StartsWith("Geçici", StringComparison.Ordinal) ? "CLOSED_TEMPORARILY" : "CLOSED_PERMANENTLY";
 
         var mapsUrl = page.Url;
         var coordinates = CoordinatesRegex().Match(mapsUrl);
