@@ -85,17 +85,11 @@ public class EnrichmentTests
     /// <summary>A job with one business per website (null: none), all alike otherwise; returns their first lead score.</summary>
     private static async Task<(Guid JobId, int Score)> CreateJobAsync(IJobRepository repository, params string?[] websites)
     {
-        var request = new SearchRequest("Diş Kliniği", [new LocationSelection("İstanbul", ["Kadıköy"])], "", ScrapeSpeedProfile.Fast, true, true);
-        var job = await repository.CreateJobAsync(request, [new GridQueryItem(1, "Diş Kliniği", "İstanbul", "Kadıköy", "Diş Kliniği Kadıköy İstanbul")]);
-        var score = 0;
+        var job = await JobSeed.JobAsync(repository, "Diş Kliniği");
+        var businesses = new List<ExtractedBusiness>();
         for (var i = 0; i < websites.Length; i++)
-        {
-            var place = new RawMapPlaceItem($"place{i}", $"Firma {i}", "Diş Kliniği", "Moda Cd. No:1", $"0216 330 00 0{i}",
-                websites[i], 4.6m, 80, "OPERATIONAL", $"https://maps.test/place/{i}", null, null);
-            var (_, business) = await repository.UpsertBusinessAsync(job.Id, null, "İstanbul", "Kadıköy", place);
-            if (i == 0) score = business!.LeadScore;
-        }
-        return (job.Id, score);
+            businesses.Add(await JobSeed.AddAsync(repository, job, $"Firma {i}", $"0216 330 00 0{i}", websites[i], 4.6m, 80, $"https://maps.test/place/{i}"));
+        return (job.Id, businesses[0].LeadScore);
     }
 
     private static async Task<List<ExtractedBusiness>> BusinessesAsync(IJobRepository repository, Guid jobId) =>
