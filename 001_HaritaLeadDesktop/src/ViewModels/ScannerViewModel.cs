@@ -505,7 +505,7 @@ public sealed partial class ScannerViewModel : ObservableObject
     {
         IsRunning = status == ScrapeJobStatus.Running || status == ScrapeJobStatus.Paused;
         CanPause = status == ScrapeJobStatus.Running;
-        CanResume = status == ScrapeJobStatus.Failed || status == ScrapeJobStatus.Pending || status == ScrapeJobStatus.Cancelled;
+        CanResume = status == ScrapeJobStatus.Failed || status == ScrapeJobStatus.Paused || status == ScrapeJobStatus.Pending || status == ScrapeJobStatus.Cancelled;
     }
 
     private void RefreshFilteredProvinces()
