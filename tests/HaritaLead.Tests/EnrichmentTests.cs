@@ -13,12 +13,12 @@ public class EnrichmentTests
 
     [Theory]
     // E-mail on the home page, Instagram only on /iletisim.
-    [InlineData(Gulus, true, "info@gulusdis.com.tr", "https://www.instagram.com/gulusdis", null)]
+    [InlineData(Gulus, true, "info@modadis.com.tr", "https://www.instagram.com/modadis", null)]
     // A 302 to that site is followed once the guard accepts the target.
-    [InlineData("http://203.0.113.50/", true, "info@gulusdis.com.tr", "https://www.instagram.com/gulusdis", null)]
+    [InlineData("http://203.0.113.50/", true, "info@modadis.com.tr", "https://www.instagram.com/modadis", null)]
     // The hosts are IP addresses, so no e-mail is on the site's own domain: mailto links come first, info@ among them.
-    [InlineData("http://203.0.113.11/", true, "info@modamobilya.com.tr", "https://www.instagram.com/modamobilya", null)]
-    [InlineData("http://203.0.113.12/", true, "randevu@kadikoyvet.com", "https://www.instagram.com/kadikoyvet", null)]
+    [InlineData("http://203.0.113.11/", true, "info@bahariyedent.com.tr", "https://www.instagram.com/bahariyedent", null)]
+    [InlineData("http://203.0.113.12/", true, "randevu@fenerbahcedis.com", "https://www.instagram.com/fenerbahcedis", null)]
     [InlineData("http://203.0.113.53/", false, null, null, "Özel veya yerel IP aralığına istek engellendi.")]
     [InlineData(Json, false, null, null, "Desteklenmeyen içerik türü: application/json")]
     [InlineData(Error500, false, null, null, "HTTP 500")]
@@ -47,15 +47,15 @@ public class EnrichmentTests
         var saved = await BusinessesAsync(repository, jobId);
         Assert.Equal(
             [
-                (Gulus, true, "info@gulusdis.com.tr", "https://www.instagram.com/gulusdis", null, before + 10),
-                (Hukuk, true, "iletisim@besiktashukuk.av.tr", null, null, before + 10),
+                (Gulus, true, "info@modadis.com.tr", "https://www.instagram.com/modadis", null, before + 10),
+                (Hukuk, true, "iletisim@goztepesmile.com.tr", null, null, before + 10),
                 (Bos, true, null, null, null, before),
                 (Json, true, null, null, "Desteklenmeyen içerik türü: application/json", before),
                 (Error500, true, null, null, "HTTP 500", before),
                 (null, false, null, null, null, before + 40)
             ],
             saved.Select(b => (b.Website, b.IsEnriched, b.Email, b.InstagramUrl, b.EnrichmentError, b.LeadScore)));
-        Assert.Equal("https://www.linkedin.com/company/besiktas-hukuk", saved[1].LinkedInUrl);
+        Assert.Equal("https://www.linkedin.com/company/goztepe-smile-dental", saved[1].LinkedInUrl);
         Assert.Equal(2, (await repository.GetJobAsync(jobId))!.EnrichedCount);
     }
 
@@ -73,7 +73,7 @@ public class EnrichmentTests
 
         var job = await repository.GetJobAsync(jobId);
         Assert.Equal((ScrapeJobStatus.Completed, null, 2), (job!.Status, job.LastError, job.EnrichedCount));
-        Assert.Equal(["info@gulusdis.com.tr", "kayit@esenyurtdil.com"], (await BusinessesAsync(repository, jobId)).Select(b => b.Email));
+        Assert.Equal(["info@modadis.com.tr", "randevu@batiatasehirdental.com"], (await BusinessesAsync(repository, jobId)).Select(b => b.Email));
     }
 
     private static async Task<TestServices> CreateServicesAsync()

@@ -68,7 +68,7 @@ public class ScanTests
         Assert.Equal((90, LeadTier.Hot), (hot.LeadScore, hot.LeadTier));
         Assert.All(stored, b => Assert.True(b.LeadScore > 0));
         var enriched = Assert.Single(stored, b => b.Website == "http://203.0.113.10/");
-        Assert.Equal((true, "info@gulusdis.com.tr"), (enriched.IsEnriched, enriched.Email));
+        Assert.Equal((true, "info@modadis.com.tr"), (enriched.IsEnriched, enriched.Email));
         Assert.Contains(events, e => e.Status == ScrapeJobStatus.Enriching);
         Assert.Contains(events, e => e.Status == ScrapeJobStatus.Running && e.ActiveQueryText == "Kadıköy İstanbul Ortodonti Kliniği");
         Assert.Equal((ScrapeJobStatus.Completed, 2, 10), (events[^1].Status, events[^1].CompletedQueries, events[^1].TotalFound));
