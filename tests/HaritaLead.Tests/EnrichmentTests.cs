@@ -2,6 +2,8 @@ using System.Reflection;
 using HaritaLead.Core.Enums;
 using HaritaLead.Core.Interfaces;
 using HaritaLead.Core.Models;
+using HaritaLead.Infrastructure.Scraping;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace HaritaLead.Tests;
@@ -74,6 +76,35 @@ public class EnrichmentTests
         var job = await repository.GetJobAsync(jobId);
         Assert.Equal((ScrapeJobStatus.Completed, null, 2), (job!.Status, job.LastError, job.EnrichedCount));
         Assert.Equal(["info@modadis.com.tr", "randevu@batiatasehirdental.com"], (await BusinessesAsync(repository, jobId)).Select(b => b.Email));
+
+        // A cancelled (not paused) run is stored as cancelled, and the screen is told.
+        var events = new List<ScrapeProgressEvent>();
+        orchestrator.ProgressChanged += (_, e) => events.Add(e);
+        await (Task)run.Invoke(orchestrator, [jobId, new CancellationToken(true)])!;
+        Assert.Equal(ScrapeJobStatus.Cancelled, (await repository.GetJobAsync(jobId))!.Status);
+        Assert.Equal(ScrapeJobStatus.Cancelled, events[^1].Status);
+    }
+
+    [Fact]
+    public async Task A_failing_contact_page_keeps_the_home_page_finds_and_a_site_that_times_out_fails_alone()
+    {
+        var stub = await StubServer.GetBaseUrlAsync();
+        await using var services = await TestServices.CreateAsync(overrides: s =>
+        {
+            TestWebsites.RouteBusinessSitesToStub(s, stub);
+            s.AddHttpClient(WebsiteContactEnricher.HttpClientName, c => c.Timeout = TimeSpan.FromSeconds(1))
+                .AddHttpMessageHandler(() => new BrokenPages());
+        });
+        var repository = services.Get<IJobRepository>();
+        var (jobId, _) = await CreateJobAsync(repository, Gulus, Bos);
+
+        var count = await services.Get<IWebsiteEnricher>().EnrichJobBusinessesAsync(jobId, 2);
+
+        Assert.Equal(1, count);
+        var saved = await BusinessesAsync(repository, jobId);
+        Assert.Equal((true, "info@modadis.com.tr", null), (saved[0].IsEnriched, saved[0].Email, saved[0].EnrichmentError));
+        Assert.Equal((true, null), (saved[1].IsEnriched, saved[1].Email));
+        Assert.Contains("Timeout", saved[1].EnrichmentError);
     }
 
     private static async Task<TestServices> CreateServicesAsync()
@@ -94,6 +125,17 @@ public class EnrichmentTests
 
     private static async Task<List<ExtractedBusiness>> BusinessesAsync(IJobRepository repository, Guid jobId) =>
         (await repository.QueryBusinessesAsync(new LeadFilterCriteria(jobId))).Items.OrderBy(b => b.Name).ToList();
+
+    /// <summary>The /iletisim pages lose their connection; the home page of 203.0.113.13 never answers.</summary>
+    private sealed class BrokenPages : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (request.RequestUri!.AbsolutePath == "/iletisim") throw new HttpRequestException("Bağlantı koptu.");
+            if (request.RequestUri.Host == "203.0.113.13") await Task.Delay(Timeout.Infinite, ct);
+            return await base.SendAsync(request, ct);
+        }
+    }
 
     private sealed class Reports : List<string>, IProgress<string>
     {

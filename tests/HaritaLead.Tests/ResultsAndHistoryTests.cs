@@ -1,6 +1,7 @@
 using HaritaLead.Core.Enums;
 using HaritaLead.Core.Interfaces;
 using HaritaLead.Core.Models;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace HaritaLead.Tests;
@@ -29,6 +30,7 @@ public class ResultsAndHistoryTests
         Assert.Equal(["Ekin Çiçek Evi", "Kuaför Zeynep", "Berber Ali"], await Names(ExportFilterPreset.LowRatingOrReviews));
         Assert.Equal(["Kuaför Zeynep"], await Names(ExportFilterPreset.EnrichedOnly));
         Assert.Equal(["Ekin Çiçek Evi"], await Names(search: "çiçek"));
+        Assert.Equal(["Ekin Çiçek Evi"], await Names(search: "EKİN ÇİÇEK"));
         // The keys ScannerViewModel.SortOptions sends.
         Assert.Equal(["Ekin Çiçek Evi", "Kuaför Zeynep", "Ayna Salon", "Berber Ali"], await Names(sort: "score_desc"));
         Assert.Equal(["Ekin Çiçek Evi", "Ayna Salon", "Kuaför Zeynep", "Berber Ali"], await Names(sort: "no_website_first"));
@@ -56,12 +58,15 @@ public class ResultsAndHistoryTests
 
         Assert.Equal([cankaya.Id, kadikoy.Id], (await repo.GetAllJobsAsync()).Select(j => j.Id));
         Assert.Equal([kadikoy.Id], (await repo.GetAllJobsAsync("kadıköy")).Select(j => j.Id));
+        Assert.Equal([cankaya.Id], (await repo.GetAllJobsAsync("ÇANKAYA")).Select(j => j.Id));
         Assert.Single(await repo.GetPendingSubQueriesForResumeAsync(kadikoy.Id));
 
         await repo.DeleteJobAsync(kadikoy.Id);
 
         Assert.Null(await repo.GetJobAsync(kadikoy.Id));
         Assert.Empty(await repo.GetPendingSubQueriesForResumeAsync(kadikoy.Id));
+        // A place that a scan still reports for the deleted job is not stored, and the caller is told so.
+        await Assert.ThrowsAsync<DbUpdateException>(() => JobSeed.AddAsync(repo, kadikoy, "Geç Gelen Kayıt"));
         var stats = await repo.GetDatabaseStatsAsync();
         Assert.Equal((1, 1), (stats.TotalJobs, stats.TotalBusinesses));
     }

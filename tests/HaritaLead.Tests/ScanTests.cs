@@ -120,6 +120,24 @@ public class ScanTests
             events.Where(e => e.StatusMessage?.StartsWith("Taranıyor") == true).Select(e => e.ActiveQueryText).Distinct());
     }
 
+    [Fact]
+    public async Task A_second_run_is_refused_while_one_runs_and_cancelling_stops_the_running_one()
+    {
+        await using var services = await StartAsync(await StubServer.GetBaseUrlAsync());
+        var repository = services.Get<IJobRepository>();
+        var (first, second) = (await CreateJobAsync(services, "Kuaför"), await CreateJobAsync(services, "Veteriner"));
+        var orchestrator = services.Get<IJobExecutionOrchestrator>();
+        var begin = typeof(JobExecutionOrchestrator).GetMethod("BeginRunInBackground", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        Assert.Equal(true, begin.Invoke(orchestrator, [first]));
+        Assert.Equal(false, begin.Invoke(orchestrator, [second]));
+        orchestrator.CancelActiveJob();
+        for (var i = 0; i < 300 && orchestrator.IsBusy; i++) await Task.Delay(100);
+
+        Assert.Equal(ScrapeJobStatus.Cancelled, (await repository.GetJobAsync(first))!.Status);
+        Assert.Equal(ScrapeJobStatus.Pending, (await repository.GetJobAsync(second))!.Status);
+    }
+
     private static async Task<TestServices> StartAsync(string mapsBaseUrl)
     {
         var websites = await StubServer.GetBaseUrlAsync();

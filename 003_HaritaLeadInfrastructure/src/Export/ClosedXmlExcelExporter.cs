@@ -148,7 +148,7 @@ public sealed class ClosedXmlExcelExporter : IExcelExporter
         // C. Formatting & Usability
         ws.SheetView.FreezeRows(1);
         ws.RangeUsed()?.SetAutoFilter();
-        ws.Columns(1, columns.Count).AdjustToContents(8, 55);
+        ws.Columns(1, columns.Count).AdjustToContents(8d, 55d);
     }
 
     private static void BuildSummarySheet(XLWorkbook workbook, IReadOnlyList<ExtractedBusiness> rows)
@@ -242,7 +242,7 @@ public sealed class ClosedXmlExcelExporter : IExcelExporter
             ws.Cell(row, 5).Value = item.Mobile;
         }
 
-        ws.Columns(1, 5).AdjustToContents(10, 45);
+        ws.Columns(1, 5).AdjustToContents(10d, 45d);
     }
 
     private static void PopulateCell(IXLCell cell, ExtractedBusiness item, string colKey)

@@ -316,7 +316,8 @@ public sealed class JobRepository : IJobRepository
             db.Entry(entity).State = EntityState.Detached;
             var race = await db.ExtractedBusinesses.AsNoTracking()
                 .FirstOrDefaultAsync(b => b.JobId == jobId && b.DedupKey == dedupKey, ct);
-            return (false, race ?? entity);
+            if (race is null) throw;
+            return (false, race);
         }
     }
 

@@ -73,7 +73,11 @@ public sealed class JobExecutionOrchestrator : IJobExecutionOrchestrator
             return Result<Guid>.Failure(browserStatus.Error ?? "Chromium motoru hazırlanamadı.");
 
         var jobEntry = await _jobRepository.CreateJobAsync(request, queries, ct);
-        BeginRunInBackground(jobEntry.Id);
+        if (!BeginRunInBackground(jobEntry.Id))
+        {
+            await _jobRepository.DeleteJobAsync(jobEntry.Id);
+            return Result<Guid>.Failure("Şu anda çalışan bir tarama işi zaten mevcut. Önce duraklatın veya durdurun.");
+        }
 
         return Result<Guid>.Success(jobEntry.Id);
     }
@@ -98,7 +102,8 @@ public sealed class JobExecutionOrchestrator : IJobExecutionOrchestrator
         if (!browserStatus.IsSuccess)
             return Result.Failure(browserStatus.Error ?? "Chromium motoru hazırlanamadı.");
 
-        BeginRunInBackground(jobId);
+        if (!BeginRunInBackground(jobId))
+            return Result.Failure("Şu anda çalışan başka bir tarama işi var.");
         return Result.Success();
     }
 
@@ -116,6 +121,8 @@ public sealed class JobExecutionOrchestrator : IJobExecutionOrchestrator
 
         lock (_sync)
         {
+            if (IsBusy)
+                return Result.Failure("Şu anda çalışan başka bir iş var.");
             IsBusy = true;
             ActiveJobId = jobId;
             _pauseRequested = false;
@@ -146,10 +153,11 @@ public sealed class JobExecutionOrchestrator : IJobExecutionOrchestrator
         }
     }
 
-    private void BeginRunInBackground(Guid jobId)
+    private bool BeginRunInBackground(Guid jobId)
     {
         lock (_sync)
         {
+            if (IsBusy) return false;
             IsBusy = true;
             ActiveJobId = jobId;
             _pauseRequested = false;
@@ -157,6 +165,7 @@ public sealed class JobExecutionOrchestrator : IJobExecutionOrchestrator
         }
 
         _ = Task.Run(() => ExecuteJobWorkflowAsync(jobId, _activeCts.Token));
+        return true;
     }
 
     private async Task ExecuteJobWorkflowAsync(Guid jobId, CancellationToken ct)
@@ -280,7 +289,11 @@ public sealed class JobExecutionOrchestrator : IJobExecutionOrchestrator
         }
         catch (OperationCanceledException)
         {
-            await _jobRepository.UpdateJobStateAsync(jobId, ScrapeJobStatus.Paused);
+            var finalStatus = _pauseRequested ? ScrapeJobStatus.Paused : ScrapeJobStatus.Cancelled;
+            await _jobRepository.UpdateJobStateAsync(jobId, finalStatus);
+            var stats = await _jobRepository.RefreshAndGetJobStatsAsync(jobId);
+            EmitProgress(jobId, finalStatus, "-", stats.CompletedQueries, stats.TotalQueries, stats.TotalFound, stats.NoWebsiteCount, stats.MobileCount,
+                stats.EnrichedCount, finalStatus == ScrapeJobStatus.Paused ? "Web sitesi zenginleştirme duraklatıldı." : "Web sitesi zenginleştirme kullanıcı tarafından durduruldu.");
         }
         catch (Exception ex)
         {

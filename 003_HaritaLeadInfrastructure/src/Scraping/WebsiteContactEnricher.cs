@@ -82,8 +82,16 @@ public sealed class WebsiteContactEnricher : IWebsiteEnricher
             if (!Uri.TryCreate(uri, path, out var candidateUri))
                 continue;
 
-            var subPageResult = await FetchAndExtractAsync(candidateUri, ct);
-            // Failed sub-pages are skipped, and whatever the home page already found is kept.
+            WebsiteEnrichmentResult subPageResult;
+            try
+            {
+                subPageResult = await FetchAndExtractAsync(candidateUri, ct);
+            }
+            catch (Exception) when (!ct.IsCancellationRequested)
+            {
+                continue;
+            }
+            // Failed or unreachable sub-pages are skipped, and whatever the home page already found is kept.
             if (!subPageResult.Succeeded) continue;
 
             combined = ContactRegexExtractor.Merge(combined, subPageResult);
@@ -127,10 +135,10 @@ public sealed class WebsiteContactEnricher : IWebsiteEnricher
                 if (n % 5 == 0 || n == targets.Count)
                     statusProgress?.Report($"Web sitesi zenginleştirme: {n} / {targets.Count}");
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 // Cancellation is rethrown so Task.WhenAll fails and the statistics refresh below
-                // is skipped.
+                // is skipped. A request timeout is not a cancellation: it is stored as this business's failure.
                 throw;
             }
             catch (Exception ex)
