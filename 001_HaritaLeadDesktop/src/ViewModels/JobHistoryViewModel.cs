@@ -9,6 +9,7 @@ public sealed partial class JobHistoryViewModel : ObservableObject
 {
     private readonly IJobRepository _jobRepository;
     private readonly IJobExecutionOrchestrator _orchestrator;
+    private int _loadVersion;
 
     [ObservableProperty]
     private string _searchText = string.Empty;
@@ -45,7 +46,9 @@ public sealed partial class JobHistoryViewModel : ObservableObject
     public async Task LoadAsync(Guid? preselectJobId = null)
     {
         ActionError = null;
+        var version = ++_loadVersion;
         var jobs = await _jobRepository.GetAllJobsAsync(SearchText);
+        if (version != _loadVersion) return; // a newer search has started; its list is shown instead
         Jobs.Clear();
 
         for (int i = 0; i < jobs.Count; i++)

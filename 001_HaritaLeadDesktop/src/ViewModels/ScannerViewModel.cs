@@ -16,6 +16,7 @@ public sealed partial class ScannerViewModel : ObservableObject
     private readonly IJobExecutionOrchestrator _orchestrator;
     private readonly ISettingsStore _settingsStore;
     private readonly IValidator<SearchRequest> _validator;
+    private int _gridRefreshVersion;
 
     // Progressive state: ProvinceName -> Set of SelectedDistrictNames
     private readonly Dictionary<string, HashSet<string>> _selectedDistrictMap = new(StringComparer.OrdinalIgnoreCase);
@@ -429,7 +430,9 @@ public sealed partial class ScannerViewModel : ObservableObject
             CurrentPage,
             80);
 
+        var version = ++_gridRefreshVersion;
         var pagedResult = await _jobRepository.QueryBusinessesAsync(criteria);
+        if (version != _gridRefreshVersion) return; // a newer refresh has started; its rows are shown instead
 
         // Update counters
         TotalFound = pagedResult.Stats.TotalFound;
