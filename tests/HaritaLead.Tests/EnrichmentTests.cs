@@ -88,13 +88,9 @@ public class EnrichmentTests
     [Fact]
     public async Task A_failing_contact_page_keeps_the_home_page_finds_and_a_site_that_times_out_fails_alone()
     {
-        var stub = await StubServer.GetBaseUrlAsync();
-        await using var services = await TestServices.CreateAsync(overrides: s =>
-        {
-            TestWebsites.RouteBusinessSitesToStub(s, stub);
-            s.AddHttpClient(WebsiteContactEnricher.HttpClientName, c => c.Timeout = TimeSpan.FromSeconds(1))
-                .AddHttpMessageHandler(() => new BrokenPages());
-        });
+        await using var services = await CreateServicesAsync(s => s
+            .AddHttpClient(WebsiteContactEnricher.HttpClientName, c => c.Timeout = TimeSpan.FromSeconds(1))
+            .AddHttpMessageHandler(() => new BrokenPages()));
         var repository = services.Get<IJobRepository>();
         var (jobId, _) = await CreateJobAsync(repository, Gulus, Bos);
 
@@ -107,10 +103,14 @@ public class EnrichmentTests
         Assert.Contains("Timeout", saved[1].EnrichmentError);
     }
 
-    private static async Task<TestServices> CreateServicesAsync()
+    private static async Task<TestServices> CreateServicesAsync(Action<IServiceCollection>? more = null)
     {
         var stub = await StubServer.GetBaseUrlAsync();
-        return await TestServices.CreateAsync(overrides: services => TestWebsites.RouteBusinessSitesToStub(services, stub));
+        return await TestServices.CreateAsync(overrides: services =>
+        {
+            TestWebsites.RouteBusinessSitesToStub(services, stub);
+            more?.Invoke(services);
+        });
     }
 
     /// <summary>A job with one business per website (null: none), all alike otherwise; returns their first lead score.</summary>

@@ -127,16 +127,19 @@ public class ScanTests
         var repository = services.Get<IJobRepository>();
         var (first, second) = (await CreateJobAsync(services, "Kuaför"), await CreateJobAsync(services, "Veteriner"));
         var orchestrator = services.Get<IJobExecutionOrchestrator>();
-        var begin = typeof(JobExecutionOrchestrator).GetMethod("BeginRunInBackground", BindingFlags.NonPublic | BindingFlags.Instance)!;
 
-        Assert.Equal(true, begin.Invoke(orchestrator, [first]));
-        Assert.Equal(false, begin.Invoke(orchestrator, [second]));
+        Assert.Equal(true, BeginRun.Invoke(orchestrator, [first]));
+        Assert.Equal(false, BeginRun.Invoke(orchestrator, [second]));
         orchestrator.CancelActiveJob();
         for (var i = 0; i < 300 && orchestrator.IsBusy; i++) await Task.Delay(100);
 
         Assert.Equal(ScrapeJobStatus.Cancelled, (await repository.GetJobAsync(first))!.Status);
         Assert.Equal(ScrapeJobStatus.Pending, (await repository.GetJobAsync(second))!.Status);
     }
+
+    /// <summary>The orchestrator's own background run, which starting and resuming call once the licence check passes.</summary>
+    private static readonly MethodInfo BeginRun =
+        typeof(JobExecutionOrchestrator).GetMethod("BeginRunInBackground", BindingFlags.NonPublic | BindingFlags.Instance)!;
 
     private static async Task<TestServices> StartAsync(string mapsBaseUrl)
     {
@@ -169,8 +172,7 @@ public class ScanTests
         orchestrator.ProgressChanged += Handler;
         try
         {
-            typeof(JobExecutionOrchestrator).GetMethod("BeginRunInBackground", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(orchestrator, [jobId]);
+            BeginRun.Invoke(orchestrator, [jobId]);
             var deadline = DateTime.UtcNow.AddMinutes(3);
             while (orchestrator.IsBusy && DateTime.UtcNow < deadline) await Task.Delay(100);
             Assert.False(orchestrator.IsBusy, "Tarama zamanında bitmedi.");
