@@ -46,7 +46,7 @@ public sealed class TurkeyLocationCatalog
         var trimmed = provinceName.Trim();
         return AllProvinces.FirstOrDefault(p =>
             string.Equals(p.Name, trimmed, StringComparison.OrdinalIgnoreCase)
-            || string.Compare(p.Name, trimmed, TurkeyTimeHelper.TrCulture, CompareOptionsIgnoreCase()) == 0);
+            || string.Compare(p.Name, trimmed, TurkeyTimeHelper.TrCulture, CompareOptions.IgnoreCase) == 0);
     }
 
     public IReadOnlyList<ProvinceInfo> SearchProvinces(string query)
@@ -67,8 +67,6 @@ public sealed class TurkeyLocationCatalog
                 || p.Districts.Any(d => TurkeyTimeHelper.TrCulture.CompareInfo.IndexOf(d, q, CompareOptions.IgnoreCase) >= 0))
             .ToList();
     }
-
-    private static CompareOptions CompareOptionsIgnoreCase() => CompareOptions.IgnoreCase;
 
     /// <summary>
     /// Provinces are ordered by plate code. Within each province, district names are trimmed and

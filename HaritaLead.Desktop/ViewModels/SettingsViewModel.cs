@@ -253,7 +253,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             var proxyUrl = ProxyProtocol == ProxyProtocol.Socks5
                 ? $"socks5://{ProxyHost.Trim()}:{ProxyPort}"
                 : $"http://{ProxyHost.Trim()}:{ProxyPort}";
-            var webProxy = new System.Net.WebProxy($"{proxyUrl}");
+            var webProxy = new System.Net.WebProxy(proxyUrl);
             if (!string.IsNullOrWhiteSpace(ProxyUsername))
             {
                 webProxy.Credentials = new System.Net.NetworkCredential(ProxyUsername.Trim(), ProxyPassword);

@@ -193,10 +193,9 @@ public sealed class WebsiteContactEnricher : IWebsiteEnricher
             if (IsRedirect(response.StatusCode) && response.Headers.Location is not null)
             {
                 // Her yönlendirme bir sonraki turda tekrar guard'dan geçirilir.
-                var nextUri = response.Headers.Location.IsAbsoluteUri
+                currentUri = response.Headers.Location.IsAbsoluteUri
                     ? response.Headers.Location
                     : new Uri(currentUri, response.Headers.Location);
-                currentUri = nextUri;
                 continue;
             }
 
